@@ -50,7 +50,7 @@ namespace BepInEx.Configuration
     {
         private readonly string _path;
         private readonly Dictionary<string, string> _saved = new();
-        private readonly List<(string Section, string Key, string Description, Func<object> Value)> _bound = new();
+        private readonly List<(string Section, string Key, string Description, string Value)> _bound = new();
 
         public ConfigFile(string path)
         {
@@ -70,7 +70,7 @@ namespace BepInEx.Configuration
             var entry = new ConfigEntry<T> { Value = defaultValue };
             if (_saved.TryGetValue(section + "." + key, out var text))
                 entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
-            _bound.Add((section, key, description, () => entry.Value));
+            _bound.Add((section, key, description, Convert.ToString(entry.Value, CultureInfo.InvariantCulture)));
             Save();
             return entry;
         }
@@ -79,7 +79,7 @@ namespace BepInEx.Configuration
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_path));
             File.WriteAllLines(_path, _bound.GroupBy(b => b.Section).SelectMany(g => g
-                .SelectMany(b => new[] { "# " + b.Description, b.Key + " = " + Convert.ToString(b.Value(), CultureInfo.InvariantCulture), "" })
+                .SelectMany(b => new[] { "# " + b.Description, b.Key + " = " + b.Value, "" })
                 .Prepend("[" + g.Key + "]")));
         }
     }
