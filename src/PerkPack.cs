@@ -1,13 +1,10 @@
 using System;
 using System.Reflection;
-using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using BepInEx.Unity.IL2CPP;
 using HarmonyLib;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using EVRIVIKCommon;
-using TMPro;
 using UnityEngine;
 
 namespace ObvoVia;
