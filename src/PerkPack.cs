@@ -248,9 +248,8 @@ internal static class PerkMinRarityPatch
     // En dessous du plancher : rareté relevée, résultat recalculé (pour que le plafond s'applique).
     private static void Postfix(ref TemporaryUpgradeChoice __result)
     {
-        // The enum is compared as int. A choice already at or above the floor is left as the game
-        // built it.
-        if (__result.upgradeType != PerkPlugin.Definition.Type || (int)__result.rarity >= (int)PerkPlugin.Definition.MinRarity) return;
+        // A choice already at or above the floor is left as the game built it.
+        if (__result.upgradeType != PerkPlugin.Definition.Type || __result.rarity >= PerkPlugin.Definition.MinRarity) return;
         __result.rarity = PerkPlugin.Definition.MinRarity;
         __result.delta = PerkPlugin.GetDelta(__result.rarity);
         __result.resultValue = PerkPlugin.Cap(__result.baseValue + __result.delta);
