@@ -190,9 +190,9 @@ internal static class PerkRegisterPatch
     private static void Postfix(TemporaryUpgradeManager __instance)
         => Safe.Run("Perk " + PerkPlugin.Definition.Name.Fr + " ajout", () => Register(__instance));
 
-    private static void Register(TemporaryUpgradeManager __instance)
+    private static void Register(TemporaryUpgradeManager manager)
     {
-        var scalings = __instance._temporaryScalings;
+        var scalings = manager._temporaryScalings;
         // Awake can run more than once, so the scaling is added only if this type is not already
         // present.
         for (var i = 0; i < scalings.Count; i++)

@@ -38,15 +38,15 @@ internal static class MultiChoicePatch
         => Safe.Prefix("Choix multiple", () => Build(__instance));
 
     // Clone de BuildChoices (plus de choix) : pool épuisé -> on s'arrête au lieu de boucler à l'infini.
-    private static bool Build(TemporaryUpgradeManager __instance)
+    private static bool Build(TemporaryUpgradeManager manager)
     {
         var extra = Mathf.RoundToInt(PerkPlugin.Definition.GetValue());
         // With no extra cards, the game's own BuildChoices runs unchanged.
         if (extra <= 0) return true;
 
-        var choices = __instance._currentChoices;
+        var choices = manager._currentChoices;
         choices.Clear();
-        var pool = __instance.GetUnlockedTemporaryUpgradePool();
+        var pool = manager.GetUnlockedTemporaryUpgradePool();
         // Never draws more cards than the pool holds. With a pool of 2, only 2 choices are made,
         // even when 4 are allowed.
         var count = Mathf.Min(GameChoices + extra, pool.Count);
@@ -56,9 +56,9 @@ internal static class MultiChoicePatch
             var data = pool[index];
             // Each drawn upgrade is removed, so no upgrade appears twice in the same level-up.
             pool.RemoveAt(index);
-            choices.Add(__instance.CreateChoice(data, __instance.RollRarity()));
+            choices.Add(manager.CreateChoice(data, manager.RollRarity()));
         }
-        EnsureChoiceLines(__instance, count);
+        EnsureChoiceLines(manager, count);
         return false;
     }
 
